@@ -1,0 +1,7 @@
+namespace DM
+{
+  public class DataConfiguration : IDataConfiguration
+  {
+    public IRootDirectories RootDirectories { get; set; }
+  }
+}

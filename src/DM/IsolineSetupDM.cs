@@ -1,0 +1,7 @@
+namespace DM
+{
+  public class IsolineSetupDM : IIsolineSetupDM
+  {
+    public IIsolineDM LiveIsoline { get; set; }
+  }
+}

@@ -1,0 +1,10 @@
+namespace DM
+{
+  public class SetupDMFactory : ISetupDMFactory
+  {
+    public ISetupDM CreateSetupDM()
+    {
+      return new SetupDM();
+    }
+  }
+}
