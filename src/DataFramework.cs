@@ -911,7 +911,7 @@ namespace BL
 
     private void PopulationStarted(string _folder_path)
     {
-      mFoldersInLoading.Add(_folder_path);
+      mFoldersInLoading[_folder_path] = true;
     }
 
     private void FoldersPopulationStarted(IEnumerable<string> _folders_paths)
@@ -922,13 +922,12 @@ namespace BL
 
     private void PopulationFinished(string _folder_path)
     {
-      // Removes an entry from the loading bag; the bag decides which one.
-      mFoldersInLoading.TryTake(out _folder_path);
+      mFoldersInLoading.TryRemove(_folder_path, out _);
     }
 
     private bool IsFolderPopulated(string _folder_path)
     {
-      return !mFoldersInLoading.Contains(_folder_path);
+      return !mFoldersInLoading.ContainsKey(_folder_path);
     }
 
     private bool IsPredefinedFolderToWatch()
@@ -978,7 +977,7 @@ namespace BL
 
     #region Private fields
     private IDatabaseBL mDatabaseBL;
-    private ConcurrentBag<string> mFoldersInLoading = new ConcurrentBag<string>();
+    private ConcurrentDictionary<string, bool> mFoldersInLoading = new ConcurrentDictionary<string, bool>();
     private Dictionary<object, DataModelPopulator> mPopulators = new Dictionary<object, DataModelPopulator>();
     private IFoldersBL mFoldersBL;
     private bool mUnableToUseDatabase;
