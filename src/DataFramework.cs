@@ -810,9 +810,6 @@ namespace BL
         var collected_paths = e.ObjectAdded;
         populator.LoadingFromFoldersFinished -= Populator_LoadingFromFoldersFinished;
         populator.LoadingFromSingleFolderFinished -= Populator_LoadingFromSingleFolderFinished;
-        // Once CancelDbMaintenance has cancelled this token it is never renewed. After a stop or
-        // pause, later loading passes skip database maintenance and the listener start that
-        // follows it.
         if (!RemoveNotExistingObjectsToken.IsCancellationRequested)
         {
           CancellationToken token = RemoveNotExistingObjectsToken.Token;
@@ -882,19 +879,19 @@ namespace BL
     private async Task CancelDbMaintenance()
     {
       // Cancels first so a maintenance task that has not yet started never runs its body.
-      // Exceptions from awaiting it are logged, not rethrown.
+      // Exceptions from awaiting it are logged, not rethrown. The token is renewed after the
+      // wait, so later loading passes run maintenance and start the listener again.
       RemoveNotExistingObjectsToken.Cancel();
-      if (RemoveNotExistingObjectsTask == null)
-        return;
-
       try
       {
-        await RemoveNotExistingObjectsTask;
+        if (RemoveNotExistingObjectsTask != null)
+          await RemoveNotExistingObjectsTask;
       }
       catch (Exception e) { LogManager.GetLogger().Info(e); }
       finally
       {
-        RemoveNotExistingObjectsTask.Dispose();
+        RemoveNotExistingObjectsTask?.Dispose();
+        RemoveNotExistingObjectsToken = new CancellationTokenSource();
       }
     }
 

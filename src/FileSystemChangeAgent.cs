@@ -292,13 +292,13 @@ namespace BL
             }
 
             // Files that lie inside a reparsed folder are dropped, because populating the folder
-            // already covers them. The test uses a backslash separator.
+            // already covers them.
             var filesl = files.ToList();
             foreach (var dir in directories)
             {
                 foreach (var f in files)
                 {
-                    if (f.Relative.StartsWith(dir.Relative + "\\"))
+                    if (f.Relative.StartsWith(dir.Relative + System.IO.Path.DirectorySeparatorChar))
                     {
                         filesl.Remove(f);
                     }
