@@ -570,7 +570,7 @@ namespace BL
     public Task CancelAdditionalPopulationAndRelease(object _object)
     {
       if (_object == null)
-        return new Task(() => { });
+        return Task.CompletedTask;
 
       mCancelAdditionalPopulationAndReleaseTask = new Task(() =>
       {
