@@ -69,15 +69,16 @@ namespace BL
     }
 
     /// <summary>
-    /// Writes the record cache.
+    /// Writes the record cache, when it holds any.
     /// </summary>
     public void StopRecorder()
     {
       lock (mRecordCache)
-      {
-        mRecords.InsertBulk(mRecordCache);
-        mRecordCache.Clear();
-      }
+        if (mRecordCache.Count > 0)
+        {
+          mRecords.InsertBulk(mRecordCache);
+          mRecordCache.Clear();
+        }
     }
 
     public void ClearRecordCache()

@@ -26,6 +26,7 @@ namespace BL.Tests
       var other = new DataFramework(new Setup(), new List<string>());
       Assert.False(other.UseDatabase(file));
       Assert.Null(other.GetFullDatabasePath());
+      await other.Release();
       await framework.Release();
     }
 
