@@ -31,7 +31,7 @@ namespace BL
       {
         Directory.CreateDirectory(_directory);
         var path = Path.Combine(_directory, FileName);
-        mDatabase?.Dispose();
+        Dispose();
         mDatabase = new LiteDatabase(new ConnectionString { Filename = path, Connection = _is_server ? ConnectionType.Shared : ConnectionType.Direct });
         mRecords = mDatabase.GetCollection<SourceRecord>("records");
         mRecords.EnsureIndex(record => record.Relative);
