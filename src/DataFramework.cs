@@ -493,9 +493,10 @@ namespace BL
       FoldersPopulationStarted(directories.RootDirectories.DirectoryPaths);
       IFilePathCollector collected_files = new FilePathCollector(directories.RootDirectories.DirectoryPaths);
 
-      // Subscribed before starting so the finish event cannot be missed. The handler sets
-      // InitializationFinished back to true and unsubscribes itself.
+      // Subscribed before starting so the finish events cannot be missed. The handler sets
+      // InitializationFinished back to true and unsubscribes both.
       populator.LoadingFromFoldersFinished += Populator_LoadingFromFoldersFinished;
+      populator.LoadingFromSingleFolderFinished += Populator_LoadingFromSingleFolderFinished;
       InitializationFinished = false;
       populator.StartPopulateFromFolders(
         directories.RootDirectories
@@ -550,10 +551,13 @@ namespace BL
       var populator = default(DataModelPopulator);
       // mPopulators holds both data model keys and per-object keys. Populators created here have
       // no ObjectMap and no maintenance scheduler.
-      if (!mPopulators.TryGetValue(_object, out populator))
+      lock (mPopulatorsLock)
       {
-        populator = new DataModelPopulator(DataModel, null);
-        mPopulators.Add(_object, populator);
+        if (!mPopulators.TryGetValue(_object, out populator))
+        {
+          populator = new DataModelPopulator(DataModel, null);
+          mPopulators.Add(_object, populator);
+        }
       }
 
       if (populator != null)
@@ -575,9 +579,13 @@ namespace BL
       mCancelAdditionalPopulationAndReleaseTask = new Task(() =>
       {
         var populator = default(DataModelPopulator);
-        if (mPopulators.TryGetValue(_object, out populator))
+        lock (mPopulatorsLock)
         {
+          mPopulators.TryGetValue(_object, out populator);
           mPopulators.Remove(_object);
+        }
+        if (populator != null)
+        {
           populator.CancelPopulate().Wait();
 
           if (_object is IStructureSet)
@@ -699,11 +707,14 @@ namespace BL
 
       // Watchers created earlier captured the old database in their agents. This loop updates
       // them.
-      foreach (var keyvalue in mPopulators)
+      lock (mPopulatorsLock)
       {
-        BatchFileSystemChangesScheduler scheduler = null;
-        if (RelationMap.TryGetValue(keyvalue.Value, out scheduler))
-          scheduler.Agent.DatabaseBL = DatabaseBL;
+        foreach (var keyvalue in mPopulators)
+        {
+          BatchFileSystemChangesScheduler scheduler = null;
+          if (RelationMap.TryGetValue(keyvalue.Value, out scheduler))
+            scheduler.Agent.DatabaseBL = DatabaseBL;
+        }
       }
 
       PatientBL?.DataModelChanged();
@@ -784,8 +795,9 @@ namespace BL
     {
       _populator.LoadingFromFoldersFinished += Populator_LoadingFromFoldersFinished;
       // The single-folder handler is wrapped by Dispatched, so it runs through that dispatching
-      // wrapper.
-      _populator.LoadingFromSingleFolderFinished += new EventHandler<AddedEventArgs<string>>(Populator_LoadingFromSingleFolderFinished).Dispatched();
+      // wrapper, which is kept for the finish handler to remove.
+      mDispatchedSingleFolderFinished = new EventHandler<AddedEventArgs<string>>(Populator_LoadingFromSingleFolderFinished).Dispatched();
+      _populator.LoadingFromSingleFolderFinished += mDispatchedSingleFolderFinished;
 
       // Folders are marked as loading before population starts, so IsFolderPopulated reports false
       // until each one finishes.
@@ -810,6 +822,7 @@ namespace BL
         var collected_paths = e.ObjectAdded;
         populator.LoadingFromFoldersFinished -= Populator_LoadingFromFoldersFinished;
         populator.LoadingFromSingleFolderFinished -= Populator_LoadingFromSingleFolderFinished;
+        populator.LoadingFromSingleFolderFinished -= mDispatchedSingleFolderFinished;
         if (!RemoveNotExistingObjectsToken.IsCancellationRequested)
         {
           CancellationToken token = RemoveNotExistingObjectsToken.Token;
@@ -985,6 +998,7 @@ namespace BL
     private bool mIsStopping;
     private bool mIsResetting;
     private Task mCancelAdditionalPopulationAndReleaseTask;
+    private EventHandler<AddedEventArgs<string>> mDispatchedSingleFolderFinished;
     private ObjectRelationMap RelationMap { get; } = new ObjectRelationMap();
     private int mIsStoppingCount;
     private object mIsStoppingLock = new object();

@@ -1,5 +1,6 @@
 using BLCommon;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -23,14 +24,25 @@ namespace BL.Tests
     {
       var dir = Catalogue.Write();
       var framework = new DataFramework(new Setup(), new List<string> { dir });
-      var parsed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-      framework.ConfiguredSourceParsingFinished += (sender, e) => parsed.TrySetResult(true);
+      var parsed = 0;
+      framework.ConfiguredSourceParsingFinished += (sender, e) => Interlocked.Increment(ref parsed);
+      var initialized = Catalogue.Initialized(framework);
+      var previous = SynchronizationContext.Current;
 
+      // Under a synchronization context, a second load reports its one folder once.
+      SynchronizationContext.SetSynchronizationContext(new InlineContext());
       framework.PopulateDataModel();
-
-      await parsed.Task.WaitAsync(Catalogue.Timeout);
+      SynchronizationContext.SetSynchronizationContext(previous);
+      await initialized;
       Catalogue.AssertLoaded(framework.DataModel, dir);
       Assert.Null(framework.GetDB());
+      var action = new RecordingAction();
+      framework.LoadingAction = action;
+      SynchronizationContext.SetSynchronizationContext(new InlineContext());
+      framework.PopulateDataModel();
+      SynchronizationContext.SetSynchronizationContext(previous);
+      await action.Done.Task.WaitAsync(Catalogue.Timeout);
+      Assert.Equal(2, parsed);
       await framework.Release();
     }
 
@@ -38,7 +50,7 @@ namespace BL.Tests
     public async Task AddDirectoriesToDataModelAsync_loads_a_client_without_database()
     {
       var dir = Catalogue.Write();
-      var framework = new DataFramework(new Setup(), new List<string>());
+      var framework = new DataFramework(new Setup { FoldersToWatch = { dir } }, new List<string>());
       framework.DoNotUseDatabase();
       var action = new RecordingAction();
       framework.InitializingAction = action;
@@ -50,6 +62,7 @@ namespace BL.Tests
       framework.AddDirectoriesToDataModelAsync(new[] { dir });
       await initialized;
       Catalogue.AssertLoaded(framework.DataModel, dir);
+      Assert.True(framework.SetupDM.FoldersToWatch.Items[0].Populated);
       await framework.Release();
     }
 
@@ -86,6 +99,17 @@ namespace BL.Tests
 
       Assert.False(framework.IsStopping);
       Assert.Equal(new[] { true, false, true, false, true, false }, stopping);
+    }
+  }
+
+  /// <summary>
+  /// Runs what is posted at once, on the posting thread.
+  /// </summary>
+  internal class InlineContext : SynchronizationContext
+  {
+    public override void Post(SendOrPostCallback _callback, object _state)
+    {
+      _callback(_state);
     }
   }
 }
