@@ -53,8 +53,8 @@ namespace BL
       ExportDBL = BLClassFactory.CreateExportDBL();
       SeriesDBL = BLClassFactory.CreateSeriesDBL(this);
 
-      var classfactory = BLRoiClassFactory.CreateRoiCalculationManager(BLRoiClassFactory);
-      StructuresetDBL = BLClassFactory.CreateStructureSetDBL(classfactory);
+      var roicalculationmanager = BLRoiClassFactory.CreateRoiCalculationManager(BLRoiClassFactory);
+      StructuresetDBL = BLClassFactory.CreateStructureSetDBL(roicalculationmanager);
 
       var histogram = new Histogram();
       DoseStatiscticsBL = BLDoseStatisticsClassFactory.CreateDoseStatisticsBL(StructuresetDBL, PlanDBL, histogram);
@@ -305,12 +305,12 @@ namespace BL
         {
           RelationMap.Remove<IFileSystemWatcher>(populator);
 
-          BatchFileSystemChangesScheduler agent;
-          if (RelationMap.TryGetValue(populator, out agent))
+          BatchFileSystemChangesScheduler scheduler;
+          if (RelationMap.TryGetValue(populator, out scheduler))
           {
-            agent.Dispose();
+            scheduler.Dispose();
 
-            agent.Agent.ConfiguredSourceChanged -= Agent_ConfiguredSourceChanged;
+            scheduler.Agent.ConfiguredSourceChanged -= Agent_ConfiguredSourceChanged;
 
             RelationMap.Remove<BatchFileSystemChangesScheduler>(populator);
           }
@@ -756,11 +756,11 @@ namespace BL
               , Setup.GetFilesParallelDivider10());
           // The scheduler batches the changes collected by the watcher, using
           // Setup.FolderRefreshTimeout.
-          var dispatcher = new BatchFileSystemChangesScheduler(agent, changes, Setup.FolderRefreshTimeout);
+          var scheduler = new BatchFileSystemChangesScheduler(agent, changes, Setup.FolderRefreshTimeout);
 
           agent.ConfiguredSourceChanged += Agent_ConfiguredSourceChanged;
 
-          RelationMap.Add(_populator, dispatcher);
+          RelationMap.Add(_populator, scheduler);
           RelationMap.Add(_populator, watcher);
         }
       }
@@ -830,11 +830,11 @@ namespace BL
           // The file change listener starts only after maintenance ends, whether maintenance
           // completed, faulted or was cancelled. This avoids processing live changes while stale
           // entries are being removed.
-          RemoveNotExistingObjectsTask.ContinueWith((StartListener) => 
+          RemoveNotExistingObjectsTask.ContinueWith(task => 
           {
-            BatchFileSystemChangesScheduler agent = null;
-            if (RelationMap.TryGetValue(populator, out agent))
-              agent.ListenerStart();
+            BatchFileSystemChangesScheduler scheduler = null;
+            if (RelationMap.TryGetValue(populator, out scheduler))
+              scheduler.ListenerStart();
           });
           RemoveNotExistingObjectsTask.Start();
         }
