@@ -376,7 +376,7 @@ namespace BL
       // populator.
       await PauseCurrentPopulate();
       var populator = GetDataModelPopulator();
-      var watcher = GetWatcher(populator);
+      GetWatcher(populator);
       await CancelDbMaintenance();
       DecrementIsStopping();
       SetInitializingAction(false, 0);
@@ -404,7 +404,7 @@ namespace BL
 
     public void StartWatcher(DataModelPopulator _populator)
     {
-      var watcher = GetWatcher(_populator);
+      GetWatcher(_populator);
     }
 
     public void AddFoldersToWatch(
@@ -479,7 +479,7 @@ namespace BL
 
       var populator = GetDataModelPopulator();
       SetInitializingAction(true);
-      var directories = (IDataConfiguration)DataFactory.CreateDataConfiguration();
+      var directories = DataFactory.CreateDataConfiguration();
       IConfigurationFactory factory = new EnumerableConfigurationFactory();
       IDirectoryBrowsingBL dirbrowser = new BLCommon.DirectoryBrowsingBL();
       directories.RootDirectories = dirbrowser.EnumerateBrowseDirectory(_root_paths, factory);
@@ -616,8 +616,7 @@ namespace BL
         var folderstowatch = SetupBL.GetFoldersToWatch();
         UpdateDataConfiguration(DataConfiguration, folderstowatch);
         initializeInProgress = false;
-        var foldersToWatch = folderstowatch.UnlockedFolderPaths;
-        AddFoldersToWatch(foldersToWatch, DataModel);
+        AddFoldersToWatch(folderstowatch.UnlockedFolderPaths, DataModel);
         StartWatcher(populator);
       }
 
