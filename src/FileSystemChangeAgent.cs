@@ -327,15 +327,15 @@ namespace BL
 
         private void RemoveSourcesDB(FilePath _path)
         {
-            var objects = new List<string>();
+            var paths = new List<string>();
             using (var data = GetDataModelAbstraction()) {
                 // The path list is taken before the data model abstraction is disposed, and
                 // deletion happens afterwards.
-                objects = ObjectQueries.GetAllRelativePathsContainingSubPath(_path.Root, _path.Relative, data).ToList();
+                paths = ObjectQueries.GetAllRelativePathsContainingSubPath(_path.Root, _path.Relative, data).ToList();
             }
-            foreach(var obj in objects)
+            foreach(var path in paths)
             {
-                DatabaseBL?.DeleteSourceObject(_path.Root, obj);
+                DatabaseBL?.DeleteSourceObject(_path.Root, path);
             }
         }
 
